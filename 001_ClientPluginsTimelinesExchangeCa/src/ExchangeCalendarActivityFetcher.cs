@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using System.Linq;
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+using Finkit.ManicTime.Activities.ActivityAttachments;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.TimelineConfigurationValues;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.ReportingV4.ReportItems;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Exceptions;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.RenderContexts;
+using Finkit.ManicTime.Shared.Time;
+
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public partial class ExchangeCalendarActivityFetcher : IActivityFetcher
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Office365Credentials _credentials;
+        private readonly Office365CalendarService _office365CalenderService;
+        private readonly IPE _ipe;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        /// <summary>
+        /// Each dependency is stored as given, with no null check; a missing one only fails when
+        /// first used.
+        /// </summary>
+        public ExchangeCalendarActivityFetcher(
+            ITimelineEntityFactory timelineEntityFactory,
+            Office365Credentials credentials,
+            Office365CalendarService office365CalenderService,
+            IPE iIpe,
+            GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _credentials = credentials;
+            _office365CalenderService = office365CalenderService;
+            _globalAppSettings = globalAppSettings;
+            _ipe = iIpe;	
+        }
+
+        /// <summary>
+        /// Lazy iterator: nothing is fetched until the caller starts enumerating, and each new
+        /// enumeration reads the configuration and fetches again. Results come back ordered by
+        /// EndTime, ascending.
+        /// </summary>
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
+        {
+            var s = GetTimelineConfiguration(timeline);
+            var a = GetActivities(s, startDate, endDate);
+            // OrderBy buffers the whole sequence before yielding the first item, so the complete
+            // range is fetched even when the caller reads only part of it.
+            foreach (var activity in a.OrderBy(a => a.EndTime))
+                yield return activity;
+        }
+    }
+}

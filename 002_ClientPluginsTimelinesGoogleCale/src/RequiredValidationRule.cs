@@ -1,0 +1,24 @@
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Windows.Controls;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+  public class RequiredValidationRule : ValidationRule
+  {
+    /// <summary>
+    /// Null counts as empty, so it fails; whitespace-only text has nonzero length and passes.
+    /// </summary>
+    public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+    {
+      ValidationResult validationResult = new ValidationResult(true, (object) null);
+      object obj = value;
+      if (value == null)
+        obj = (object) string.Empty;
+      // Non-string values are checked through their ToString text.
+      if (obj.ToString().Length <= 0)
+        validationResult = new ValidationResult(false, (object) "Field is required");
+      return validationResult;
+    }
+  }
+}
