@@ -1,21 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Finkit.ManicTime.Activities.ActivityAttachments;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
-using Finkit.ManicTime.Plugins.TimelineConfigurationValues;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.ReportingV4.ReportItems;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Exceptions;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.RenderContexts;
-using Finkit.ManicTime.Shared.Time;
 
 
 namespace ClientPlugins.Timelines.ExchangeCalendar

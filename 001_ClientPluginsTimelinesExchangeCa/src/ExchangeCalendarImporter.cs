@@ -1,11 +1,11 @@
 using ManicTime.Office365Calendar.Models;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using Exchange365WS;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -163,6 +163,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 if (calItem.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != calItem.Start.ToLocalTime())
                     continue;
 
+                // The fetch window is widened by a day on each side, so timed items that do not
+                // overlap [from, to] are left out here.
+                if (!calItem.IsAllDayEvent && (calItem.Start.ToLocalTime() >= to || calItem.End.ToLocalTime() <= from))
+                    continue;
+
                 var activity = getActivity();
                 activity.SourceId = calItem.ItemId.Id;
                 activity.DisplayName = calItem.Subject + (!String.IsNullOrEmpty(calItem.Location) ? $" ({calItem.Location})" : "")
@@ -177,9 +182,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
                 else
                 {
-                    // Clips timed items to [from, to]. An item entirely outside the widened fetch
-                    // window is not filtered out here, so it can end up with StartTime later than
-                    // EndTime.
+                    // Clips timed items to [from, to].
                     activity.StartTime = (from > calItem.Start.ToLocalTime()) ? from : calItem.Start.ToLocalTime();
                     activity.EndTime = (to < calItem.End.ToLocalTime()) ? to : calItem.End.ToLocalTime();
                 }

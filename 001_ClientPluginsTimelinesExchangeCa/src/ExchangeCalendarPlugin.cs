@@ -1,13 +1,13 @@
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using Oblatix.ManicTime.Client.ActivityTimelines;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Plugins;
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using System;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar

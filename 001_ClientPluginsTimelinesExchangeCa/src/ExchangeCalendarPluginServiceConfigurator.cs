@@ -31,6 +31,8 @@ public class ExchangeCalendarPluginServiceConfigurator : IServiceConfigurator
 
 public class ExchangeCalendarTimeline : Finkit.ManicTime.Plugins.Timelines.Timeline
 {
+    public const string FullTypeName = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
+
     public int Color
     {
         get => GetPropertyValueOrDefault<int>(nameof(Color));

@@ -1,17 +1,17 @@
-using Oblatix.CyveTor.Client.Main.Views;
-using Oblatix.CyveTor.Client.Views;
-using Oblatix.CyveTor.Common;
-using Oblatix.CyveTor.Common.Core;
-using Oblatix.CyveTor.Common.Localization;
-using Oblatix.CyveTor.Shared.Helpers;
-using Oblatix.CyveTor.Shared.Logging;
-using Office365.Model.Calendar;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+using ManicTime.Office365Calendar.Models;
 using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using CyveTor.Office365Calendar;
+using ManicTime.Office365Calendar;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
