@@ -1,5 +1,9 @@
-using Finkit.ManicTime.Plugins.GroupTypes.Activities;
-using Finkit.ManicTime.Plugins.TimelineTypes.Activities;
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -19,6 +23,36 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// </summary>
         public const string SourceTypeName = "ManicTime/GoogleCalendar";
         public const string TimelineTypeName = "ManicTime/GoogleCalendar";
+
+        public GoogleCalendarPlugin(
+            ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext,
+            GoogleCalendarDayViewLoader loader,
+            Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+            GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+        {
+            TimelineType timelineType = new TimelineType(
+                pluginContext.Spec,
+                TimelineTypeName,
+                () => translator.GetTranslation(PluginName)).WithAllowMultipleInstances(true);
+            timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName,
+                () => new GoogleCalendarTimeline(
+                    timelineType, TimelineTypeName,
+                    "GoogleCalendarTimeline",
+                    timeline => timeline.TimelineType.GetDefaultDisplayName()));
+            timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+
+            sourceTypeRegistry.RegisterSourceType(
+                new SourceType(SourceTypeName, () => translator.GetTranslation("GoogleCalendarTimeline"), 0)
+                    .WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+            sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddGoogleCalendarTimelineViewModel);
+            sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, googleCalendarActivityFetcher);
+
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+        }
     }
 
     public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
@@ -40,6 +74,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();
             services.AddSingleton<GoogleCalendarImporter>();
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

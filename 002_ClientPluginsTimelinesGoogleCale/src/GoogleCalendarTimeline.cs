@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -30,7 +30,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
       TimelineType timelineType,
       string typeName,
       string genericTypeName,
-      Func<Oblatix.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName)
+      Func<Finkit.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName)
       : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
     {
     }
