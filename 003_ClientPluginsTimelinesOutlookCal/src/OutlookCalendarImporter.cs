@@ -71,7 +71,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             group.DisplayName = GetMember(outlookCategory, "DisplayName", BindingFlags.GetProperty).ToString();
                             group.SourceId = group.DisplayName;
                             group.DisplayKey = group.DisplayName;
-                            group.Color = OutlookGroups.MapOutlookColorToColor((int) GetMember(outlookCategory, "AddrEntr.Address", BindingFlags.GetProperty));
+                            group.Color = OutlookGroups.MapOutlookColorToColor((int) GetMember(outlookCategory, "Color", BindingFlags.GetProperty));
 
                             outlookGroups.Add(group);
                         }
@@ -257,7 +257,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         }
 
         /// <summary>
-        /// Walks folders depth-first and collects those whose DefaultMessageClass is 1, using names
+        /// Walks folders depth-first and collects those whose DefaultItemType is 1, using names
         /// joined by " \\ " as paths. Folders of other types are only descended into down to
         /// recursion level 1; calendar folders are always descended into.
         /// </summary>
@@ -269,7 +269,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 try
                 {
-                    object folderTypeValue = GetMember(folder, "DefaultMessageClass", BindingFlags.GetProperty);
+                    object folderTypeValue = GetMember(folder, "DefaultItemType", BindingFlags.GetProperty);
 
                     object name = GetMember(folder, "Name", BindingFlags.GetProperty);
                     object id = GetMember(folder, "EntryID", BindingFlags.GetProperty);

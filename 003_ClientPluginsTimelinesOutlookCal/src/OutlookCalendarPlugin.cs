@@ -1,4 +1,11 @@
+using System;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -14,6 +21,35 @@ public class OutlookCalendarPlugin
     private const string NameTranslationKey = "ManicTime.Plugin.OutlookCalendar.Name";
     public const string SourceTypeName = "ManicTime/OutlookCalendar";
     public const string TimelineTypeName = "ManicTime/OutlookCalendar";
+
+    public OutlookCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        PluginContext pluginContext,
+        OutlookCalendarDayViewLoader loader,
+        Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+        OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+    {
+        TimelineType timelineType = new TimelineType(
+            pluginContext.Spec,
+            TimelineTypeName,
+            () => translator.GetTranslation(NameTranslationKey)).WithAllowMultipleInstances(true);
+        timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName,
+            () => new OutlookCalendarTimeline(
+                timelineType, TimelineTypeName,
+                "OutlookCalendarTimeline",
+                timeline => timeline.TimelineType.GetDefaultDisplayName()));
+        timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+
+        sourceTypeRegistry.RegisterSourceType(
+            new SourceType(SourceTypeName, () => translator.GetTranslation("OutlookCalendarTimeline"), 0));
+        sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+        sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, outlookCalendarActivityFetcher);
+
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+    }
 }
 
 public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
@@ -26,6 +62,7 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
     {
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }
 }

@@ -29,7 +29,7 @@ public class OutlookCalendarTimeline : Timeline
         }
         set
         {
-            Properties[StringResources.GetString(7418)] = value;
+            Properties[StringResources.GetString(7762)] = value;
         }
     }
 
@@ -51,7 +51,7 @@ public class OutlookCalendarTimeline : Timeline
         }
         set
         {
-            Properties[StringResources.GetString(7489)] = value;
+            Properties[StringResources.GetString(7470)] = value;
         }
     }
 }
