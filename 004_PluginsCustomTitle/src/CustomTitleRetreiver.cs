@@ -3,7 +3,6 @@ using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
-using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.Filters;
 
 namespace Plugins.CustomTitle;
 
@@ -98,12 +97,12 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
 
     public string GetCommonRulesFilePath()
     {
-        return Path.Combine(this.CommonRulesDir, "CustomTitle\\CustomTitleRules.txt");
+        return Path.Combine(this.CommonRulesDir, "CustomTitle", "CustomTitleRules.txt");
     }
 
     public string GetLocalRulesFilePath()
     {
-        return Path.Combine(this.LocalRulesDir, "CustomTitle\\CustomTitleRules.txt");
+        return Path.Combine(this.LocalRulesDir, "CustomTitle", "CustomTitleRules.txt");
     }
 
     #region IDocumentRetreiver implementation
