@@ -28,29 +28,35 @@ for (var i = 0; i < args.Length; i++)
 }
 
 var host = new PluginHost(settings);
-switch (arguments[0])
+try
 {
-    case "types":
-        foreach (var line in host.ListTypes())
-            Console.WriteLine(line);
-        break;
-    case "dayview":
-        var (activities, error) = host.LoadDayView(host.CreateTimeline(File.ReadAllText(arguments[1])), ParseDay(arguments[2]));
-        if (error != null)
-        {
-            Console.WriteLine($"error: {error.GetBaseException().Message}");
-            return 1;
-        }
-        Print(activities);
-        break;
-    case "fetch":
-        Print(host.Fetch(host.CreateTimeline(File.ReadAllText(arguments[1])), ParseDay(arguments[2]), ParseDay(arguments[3])));
-        break;
-    case "document":
-        var processId = arguments.Count > 3 ? int.Parse(arguments[3], CultureInfo.InvariantCulture) : Environment.ProcessId;
-        var document = host.GetDocument(new ApplicationInfo { ProcessName = arguments[1], WindowTitle = arguments[2], ProcessId = processId });
-        Console.WriteLine(document == null ? "no document" : $"document group: {document.DocumentGroupName}; document: {document.DocumentName}");
-        break;
+    switch (arguments[0])
+    {
+        case "types":
+            foreach (var line in host.ListTypes())
+                Console.WriteLine(line);
+            break;
+        case "dayview":
+            var (activities, error) = host.LoadDayView(host.CreateTimeline(File.ReadAllText(arguments[1])), ParseDay(arguments[2]));
+            if (error != null)
+                throw error;
+            Print(activities);
+            break;
+        case "fetch":
+            Print(host.Fetch(host.CreateTimeline(File.ReadAllText(arguments[1])), ParseDay(arguments[2]), ParseDay(arguments[3])));
+            break;
+        case "document":
+            var processId = arguments.Count > 3 ? int.Parse(arguments[3], CultureInfo.InvariantCulture) : Environment.ProcessId;
+            var document = host.GetDocument(new ApplicationInfo { ProcessName = arguments[1], WindowTitle = arguments[2], ProcessId = processId });
+            Console.WriteLine(document == null ? "no document" : $"document group: {document.DocumentGroupName}; document: {document.DocumentName}");
+            break;
+    }
+}
+catch (Exception error)
+{
+    // A loader's or fetcher's error, as the host would show it.
+    Console.WriteLine($"error: {error.GetBaseException().Message}");
+    return 1;
 }
 return 0;
 
