@@ -29,15 +29,17 @@ public class DataAccessApi
     }
 
     /// <summary>
-    /// The calendar's view between from and to, one page after another as the service links them.
+    /// The calendar's view between from and to, one page after another as the service links them,
+    /// with the items' times in the mailbox time zone (the service gives UTC unless asked).
     /// </summary>
     public async IAsyncEnumerable<CalendarItem> GetCalendarItemsForCalendar(string accessToken, string calendarId, DateTime from, DateTime to)
     {
+        var timeZone = await GetCalendarTimeZoneSetting(accessToken).ConfigureAwait(false);
         var url = $"{BaseAddress}me/calendars/{Uri.EscapeDataString(calendarId)}/calendarView" +
                   $"?startDateTime={from.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}&endDateTime={to.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}";
         while (url != null)
         {
-            var page = await Get<Page<CalendarItem>>(accessToken, url).ConfigureAwait(false);
+            var page = await Get<Page<CalendarItem>>(accessToken, url, $"outlook.timezone=\"{timeZone.TimeZone}\"").ConfigureAwait(false);
             foreach (var item in page.Value)
                 yield return item;
             url = page.NextLink;
@@ -47,10 +49,12 @@ public class DataAccessApi
     public Task<Office365TimeZone> GetCalendarTimeZoneSetting(string accessToken) =>
         Get<Office365TimeZone>(accessToken, BaseAddress + "me/mailboxSettings/timeZone");
 
-    private static async Task<T> Get<T>(string accessToken, string url)
+    private static async Task<T> Get<T>(string accessToken, string url, string prefer = null)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        if (prefer != null)
+            request.Headers.Add("Prefer", prefer);
         using var response = await HttpClient.SendAsync(request).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<T>(JsonOptions).ConfigureAwait(false);
