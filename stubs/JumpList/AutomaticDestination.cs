@@ -18,7 +18,6 @@ public class AutomaticDestination
     /// </summary>
     public AutomaticDestination(string sourceFile)
     {
-        SourceFile = sourceFile;
         using var root = RootStorage.OpenRead(sourceFile);
         using var stream = root.OpenStream("DestList");
         using var reader = new BinaryReader(stream);
@@ -36,8 +35,6 @@ public class AutomaticDestination
             DestListEntries.Add(new DestListEntry(path, lastUsed));
         }
     }
-
-    public string SourceFile { get; }
 
     public List<DestListEntry> DestListEntries { get; } = new List<DestListEntry>();
 }
