@@ -85,12 +85,11 @@ public static class CalendarServer
         }
         else if (path == "me/calendars")
         {
-            RespondJson(context, new JsonObject { ["value"] = new JsonArray(calendars.Select(WithoutEvents).ToArray()) });
+            RespondPage(context, graph, calendars.Select(WithoutEvents).ToArray());
         }
         else if (parts.Length == 4 && parts[0] == "me" && parts[1] == "calendars" && parts[3] == "calendarView")
         {
-            // Items are given in the mailbox time zone; the view keeps those that overlap the range
-            // and pages them as the service does, with a link to the next page.
+            // Items are given in the mailbox time zone; the view keeps those that overlap the range.
             var timeZone = TimeZoneInfo.FindSystemTimeZoneById((string)graph["timeZone"]);
             var query = context.Request.QueryString;
             var start = ParseUtc(query["startDateTime"]);
@@ -98,20 +97,30 @@ public static class CalendarServer
             var calendar = calendars.Single(c => (string)c["id"] == Uri.UnescapeDataString(parts[2]));
             var items = calendar["events"]!.AsArray()
                 .Where(item => ToUtc(item["start"], timeZone) < end && ToUtc(item["end"], timeZone) > start).ToArray();
-            var pageSize = (int?)graph["pageSize"] ?? 10;
-            var skip = int.Parse(query["$skip"] ?? "0", CultureInfo.InvariantCulture);
-            var page = new JsonObject { ["value"] = new JsonArray(items.Skip(skip).Take(pageSize).Select(item => item!.DeepClone()).ToArray()) };
-            if (skip + pageSize < items.Length)
-            {
-                var url = context.Request.Url!.GetLeftPart(UriPartial.Path);
-                page["@odata.nextLink"] = $"{url}?startDateTime={query["startDateTime"]}&endDateTime={query["endDateTime"]}&$skip={skip + pageSize}";
-            }
-            RespondJson(context, page);
+            RespondPage(context, graph, items);
         }
         else
         {
             Respond(context, 404, "application/json", """{"error":{"code":"ResourceNotFound"}}""");
         }
+    }
+
+    /// <summary>
+    /// One page of the items, the data file's pageSize long, with a link to the next page as the
+    /// service gives it.
+    /// </summary>
+    private static void RespondPage(HttpListenerContext context, JsonNode graph, JsonNode[] items)
+    {
+        var query = context.Request.QueryString;
+        var pageSize = (int?)graph["pageSize"] ?? 10;
+        var skip = int.Parse(query["$skip"] ?? "0", CultureInfo.InvariantCulture);
+        var page = new JsonObject { ["value"] = new JsonArray(items.Skip(skip).Take(pageSize).Select(item => item!.DeepClone()).ToArray()) };
+        if (skip + pageSize < items.Length)
+        {
+            var parameters = query.AllKeys.Where(key => key != "$skip").Select(key => $"{key}={query[key]}").Append($"$skip={skip + pageSize}");
+            page["@odata.nextLink"] = $"{context.Request.Url!.GetLeftPart(UriPartial.Path)}?{string.Join("&", parameters)}";
+        }
+        RespondJson(context, page);
     }
 
     private static void Google(HttpListenerContext context, JsonNode google, string path)

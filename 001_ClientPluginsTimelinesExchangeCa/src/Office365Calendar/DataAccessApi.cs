@@ -22,10 +22,20 @@ public class DataAccessApi
 
     private static string BaseAddress => Environment.GetEnvironmentVariable("GRAPH_API_BASE_ADDRESS") ?? DefaultBaseAddress;
 
+    /// <summary>
+    /// The mailbox's calendars, one page after another as the service links them.
+    /// </summary>
     public async Task<Office365CalendarData[]> GetCalendars(string accessToken)
     {
-        var page = await Get<Page<Office365CalendarData>>(accessToken, BaseAddress + "me/calendars").ConfigureAwait(false);
-        return page.Value;
+        var calendars = new List<Office365CalendarData>();
+        var url = BaseAddress + "me/calendars";
+        while (url != null)
+        {
+            var page = await Get<Page<Office365CalendarData>>(accessToken, url).ConfigureAwait(false);
+            calendars.AddRange(page.Value);
+            url = page.NextLink;
+        }
+        return calendars.ToArray();
     }
 
     /// <summary>
