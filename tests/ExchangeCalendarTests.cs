@@ -27,6 +27,7 @@ public class ExchangeCalendarTests
             "14 08:30-14 08:45 Team: Standup (inactive)"
         }, activities.Select(TestHost.Describe));
         Assert.Equal(0x4F81BD, activities[0].Group.Color);
+        Assert.Equal(0xFFFF00, activities[3].Group.Color);
     }
 
     [Fact]

@@ -126,13 +126,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         /// <summary>
         /// SourceId is the calendar name, so two calendars with the same name share a group key. A
-        /// missing colour falls back to yellow.
+        /// missing or empty colour (a calendar whose colour was never set) falls back to yellow.
         /// </summary>
         private static Group SetGroupValues(this Group group, string calendarItemName, string calendarItemColor)
         {
             group.DisplayName = calendarItemName;
             group.DisplayKey = group.DisplayName;
-            group.Color = (calendarItemColor is not null ? calendarItemColor.ToRgb() : ColorHelper.RgbValuesToColor(255, 255, 0));
+            group.Color = (!string.IsNullOrEmpty(calendarItemColor) ? calendarItemColor.ToRgb() : ColorHelper.RgbValuesToColor(255, 255, 0));
             group.SourceId = calendarItemName;
 
             return group;

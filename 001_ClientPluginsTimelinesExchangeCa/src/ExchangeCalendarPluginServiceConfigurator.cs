@@ -182,10 +182,11 @@ public class Office365Authentication
         catch (Exception ex)
         {
             // Only MsalUiRequiredException falls through to interactive sign-in; any other failure
-            // is logged and leaves the stored credentials unchanged.
+            // is logged and passed on to the caller, so no stale credentials are used or saved.
             if (ex is not MsalUiRequiredException)
             {
                 ApplicationLog.WriteError(ex);
+                throw;
             }
             else
             {

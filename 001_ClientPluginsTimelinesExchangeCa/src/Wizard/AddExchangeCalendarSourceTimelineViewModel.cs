@@ -206,12 +206,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 				isExistingTimeline = true;
 
-				// TestConnection is async void, so this returns at its first await and the next
-				// line runs before the test ends. If the test fails, the catch block enables the
-				// command again.
-				TestConnection();
-
+				// Disabled before the test starts, so that a test that fails, even before its first
+				// await, leaves the command enabled again through the catch block.
 				TestConnectionCommand.CanExecute = false;
+
+				TestConnection();
 			}
 		}
 
@@ -373,10 +372,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // Cancel only acts while a connection test is running. It stops the sign-in and closes
             // the wizard.
-            if (cancellationTokenSource != null)
+            // Read once, since a finishing test clears the field on another thread.
+            var source = cancellationTokenSource;
+            if (source != null)
             {
-                cancellationTokenSource.Cancel();
-                cancellationTokenSource.Dispose();
+                source.Cancel();
+                source.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }
