@@ -1,6 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Plugins.Timelines;
 using Xunit;
 
 namespace Tests;
@@ -47,14 +52,35 @@ public class GoogleCalendarTests
     public void Token_the_service_refuses_reaches_the_day_view_callback_for_that_timeline()
     {
         var host = TestHost.Create();
+
+        var (activities, error) = host.LoadDayView(RefusedTimeline(host), Day);
+
+        Assert.Null(activities);
+        Assert.Contains("401", error.GetBaseException().Message);
+    }
+
+    [Fact]
+    public async Task Wizard_editing_a_timeline_whose_calendar_list_fails_shows_the_error()
+    {
+        var host = TestHost.Create();
+        var page = (AddGoogleCalendarTimelineViewModel)host.Registry.AddTimelineViewModelFactories[GoogleCalendarPlugin.TimelineTypeName]();
+        page.State = new TimelineEditorWizardState { EditedTimeline = RefusedTimeline(host) };
+        var shown = new TaskCompletionSource();
+        page.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(page.ConnectionSuccessful)) shown.TrySetResult(); };
+
+        page.OnViewLoaded(false);
+
+        await shown.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Contains("401", page.Error.GetBaseException().Message);
+        Assert.False(page.ConnectionSuccessful);
+    }
+
+    private static Timeline RefusedTimeline(Example.PluginHost host)
+    {
         var tokens = Path.Combine(host.Settings.GetSnapshot().DataDir(), "Plugins", "GoogleCalendar", "GoogleCalendarTokens", "Google.Apis.Auth.OAuth2.Responses.TokenResponse-");
         File.WriteAllText(tokens + "refused", File.ReadAllText(tokens + "sample-google").Replace("sample-google-token", "refused-token"));
         var timeline = host.SampleTimeline("google-timeline.json");
         timeline.TimelineKey = "refused";
-
-        var (activities, error) = host.LoadDayView(timeline, Day);
-
-        Assert.Null(activities);
-        Assert.Contains("401", error.GetBaseException().Message);
+        return timeline;
     }
 }

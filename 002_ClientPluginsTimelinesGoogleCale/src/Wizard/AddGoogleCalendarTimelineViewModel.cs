@@ -140,7 +140,14 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         if (!isNewTimeline)
         {
             Title = !string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? State.EditedTimeline.DisplayName : Translation.Current["GoogleCalendarTimelineTitle"];
-            await UpdateCalendarListAsync();
+            try
+            {
+                await UpdateCalendarListAsync();
+            }
+            catch (Exception e)
+            {
+                Error = e;
+            }
         }
         AuthorizeCommand.CanExecute = isNewTimeline;
     }
@@ -151,6 +158,8 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
     /// </summary>
     private async void Authorize()
     {
+        // The error of an earlier attempt is cleared, so a retry that succeeds shows as connected.
+        error = null;
         try
         {
             IsRefreshing = true;
@@ -276,7 +285,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         // Calendar timelines are refreshed every minute.
         timeline.UpdateInterval = TimeSpan.FromMinutes(1);
 
-        var newItems = CalendarList.Where(item => item.IsChecked).ToArray();
+        var newItems = (CalendarList ?? []).Where(item => item.IsChecked).ToArray();
         // At least one calendar must be picked; otherwise the error is shown and the wizard stays
         // open.
         if (!newItems.Any())
