@@ -58,9 +58,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 List<Activity> result = new List<Activity>();
                 OutlookGroups outlookGroups = new OutlookGroups();
                 {
-                    // Category groups are optional; a COM failure here leaves the list without
-                    // category groups, and activities then fall back to each calendar's default
-                    // group.
+                    // Category groups are optional; a COM failure or a category colour with no
+                    // mapping (such as None) ends the loop here, and activities without a category
+                    // group then fall back to each calendar's default group.
                     try
                     {
                         var outlookCategories = (System.Collections.IEnumerable)GetMember(nameSpace, "Categories", BindingFlags.GetProperty);
@@ -77,7 +77,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         }
                         Marshal.ReleaseComObject(outlookCategories);
                     }
-                    catch (COMException)
+                    catch (Exception ex) when (ex is COMException || ex is ArgumentOutOfRangeException)
                     {
                     }
                 }
@@ -208,6 +208,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(appointmentItem);
                         appointmentItem = GetMember(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
                     }
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(items);
                     Marshal.ReleaseComObject(calendar);
                 }
