@@ -18,7 +18,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
+        private readonly Office365CalendarService _office365CalendarService;
         private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
@@ -29,15 +29,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public ExchangeCalendarActivityFetcher(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _office365CalenderService = office365CalenderService;
+            _office365CalendarService = office365CalendarService;
             _globalAppSettings = globalAppSettings;
-            _ipe = iIpe;	
+            _ipe = ipe;	
         }
 
         /// <summary>
@@ -47,11 +47,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// </summary>
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
         {
-            var s = GetTimelineConfiguration(timeline);
-            var a = GetActivities(s, startDate, endDate);
+            var configuration = GetTimelineConfiguration(timeline);
+            var activities = GetActivities(configuration, startDate, endDate);
             // OrderBy buffers the whole sequence before yielding the first item, so the complete
             // range is fetched even when the caller reads only part of it.
-            foreach (var activity in a.OrderBy(a => a.EndTime))
+            foreach (var activity in activities.OrderBy(a => a.EndTime))
                 yield return activity;
         }
     }

@@ -17,22 +17,22 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
+        private readonly Office365CalendarService _office365CalendarService;
         private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _office365CalenderService = office365CalenderService;
+            _office365CalendarService = office365CalendarService;
             _globalAppSettings = globalAppSettings;	
-            _ipe = iIpe;
+            _ipe = ipe;
 	}
 
         /// <summary>
@@ -46,28 +46,26 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		// onLoadComplete is always called exactly once, either with a null exception or with the
 		// first exception caught.
 		Exception exception = null;
-		Dictionary<Timeline, DayViewLoadResult> dictionary = new Dictionary<Timeline, DayViewLoadResult>();
+		var results = new Dictionary<Timeline, DayViewLoadResult>();
                 try
                 {
 		    // Keys are copied to a list first, so the loop does not iterate the caller's
 		    // dictionary while that dictionary may change on another thread.
-		    var timelines = timelinesWithTimestamps.Keys.Select((Timeline a) => a).ToList();	
+		    var timelines = timelinesWithTimestamps.Keys.ToList();
 		    // The timestamp values are not read; only the timelines are used.
 		    foreach (Timeline timeline in timelines)
                     {
-                        ExchangeCalendarTimelineConfiguration cfg = GetTimelineConfiguration(timeline);
-                        var activities = GetActivities(cfg, fromLocalTime, toLocalTime).ToArray();
+                        var configuration = GetTimelineConfiguration(timeline);
+                        var activities = GetActivities(configuration, fromLocalTime, toLocalTime).ToArray();
                         // The day view gets no folders from this loader, only activities.
-                        Folder[] array = new Folder[0];
-                        DayViewLoadResult value = new DayViewLoadResult(activities, array, null);
-                        dictionary[timeline] = value;
+                        results[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
                     }
 		}
                 catch (Exception ex)
                 {
                     exception = ex;
                 }
-                onLoadComplete(dictionary, exception);
+                onLoadComplete(results, exception);
             });
         }
     }

@@ -22,7 +22,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public static class ExchangeCalendarImporter
     {
         public static Activity[] GetEvents(
-            ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
+            ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
         {
             // Stored account and endpoint settings take precedence; a timeline that has both is
             // read through EWS even if it also holds an access token.
@@ -31,9 +31,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // The query is widened by a day on each side so items that start before or end
                 // after the range are still fetched and can then be clipped.
-                var evensWs = ExchangeCalendarService.GetCalendarItems((string)serverUrl,
+                var ewsItems = ExchangeCalendarService.GetCalendarItems((string)serverUrl,
                     decryptPassword((string)account), from.AddDays(-1), to.AddDays(1));
-                return GetEvents(getNewActivity, getNewGroup, evensWs.ToArray(), from, to, dayStartShift);
+                return GetEvents(getNewActivity, getNewGroup, ewsItems.ToArray(), from, to, dayStartShift);
             }
 
             if (timeline.AccessToken != null)
@@ -41,8 +41,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // Blocks on the async calls with .Result, so this method must not run on a thread
                 // whose synchronization context those calls need to resume on.
                 var calendarData =
-                    office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
-                var office365TimeZone = office365CalenderService.GetTimezoneSetting(timeline).Result;
+                    office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result;
+                var office365TimeZone = office365CalendarService.GetTimezoneSetting(timeline).Result;
                 // With no calendars selected, everything is put under one fixed default group
                 // rather than per-calendar groups.
                 return GetEvents(getNewActivity, getNewGroup, calendarData, from, to, dayStartShift, office365TimeZone, timeline.SelectedCalendars.IsNullOrEmpty());
@@ -154,7 +154,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.DisplayKey = group.DisplayName;
             group.Color = ColorHelper.RgbValuesToColor(255, 255, 0);
             group.SourceId = "Default";
-            string tooltip = String.Empty;
             for (int i = 0; i < calendarItems.Length; i++)
             {
                 var calItem = calendarItems[i];
@@ -172,9 +171,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 activity.SourceId = calItem.ItemId.Id;
                 activity.DisplayName = calItem.Subject + (!String.IsNullOrEmpty(calItem.Location) ? $" ({calItem.Location})" : "")
                     + (calItem.Categories == null || calItem.Categories.Length == 0 ? "" : $" [{String.Join(", ",calItem.Categories)}]");
-                tooltip = calItem.Subject;
-                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltip);
-                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltip);
+                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(calItem.Subject);
+                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(calItem.Subject);
                 if (calItem.IsAllDayEvent)
                 {
                     activity.StartTime = from;

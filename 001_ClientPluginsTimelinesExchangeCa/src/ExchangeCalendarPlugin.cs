@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 () => translator.GetTranslation("ManicTime.Plugins.AddTimeline.DisplayName.Calendar"), 0)
                 .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
                         .WithIcon32Path(@"Timelines/ExchangeCalendar/ExchangeCalendar_32.svg")
-                        .WithGetDescription((() => translator.GetTranslation("ManicTime.Plugins.AddTimeline.Description.Calendar"))));
+                        .WithGetDescription(() => translator.GetTranslation("ManicTime.Plugins.AddTimeline.Description.Calendar")));
             sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, loader);
             sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, createAddExchangeCalendarSourceTimelineViewModel);
             sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, exchangeCalendarActivityFetcher);

@@ -52,7 +52,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public partial class ExchangeCalendarDayViewLoader
     {
         private ExchangeCalendarTimelineConfiguration GetTimelineConfiguration(Timeline timeline) =>
-            ExchangeCalendarTimelineConfiguration.Create(timeline, _timelineEntityFactory, _credentials, _office365CalenderService, _ipe, _globalAppSettings);
+            ExchangeCalendarTimelineConfiguration.Create(timeline, _timelineEntityFactory, _credentials, _office365CalendarService, _ipe, _globalAppSettings);
 
         private static IEnumerable<Activity> GetActivities(ExchangeCalendarTimelineConfiguration configuration, DateTime from, DateTime to) =>
             configuration.GetEvents(from, to);
@@ -61,7 +61,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public partial class ExchangeCalendarActivityFetcher
     {
         private ExchangeCalendarTimelineConfiguration GetTimelineConfiguration(Timeline timeline) =>
-            ExchangeCalendarTimelineConfiguration.Create(timeline, _timelineEntityFactory, _credentials, _office365CalenderService, _ipe, _globalAppSettings);
+            ExchangeCalendarTimelineConfiguration.Create(timeline, _timelineEntityFactory, _credentials, _office365CalendarService, _ipe, _globalAppSettings);
 
         /// <summary>
         /// Day by day, since the importer keeps an all-day item only on the day its range starts.

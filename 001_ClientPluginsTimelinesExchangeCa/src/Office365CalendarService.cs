@@ -20,10 +20,10 @@ public class Office365CalendarService
     private readonly TimelinesMessageClient _timelinesMessageClient;
     private readonly DataAccessApi _dataAccessApi;
 
-    public Office365CalendarService(Office365Credentials globCredentials, Office365Authentication authentication,
+    public Office365CalendarService(Office365Credentials credentials, Office365Authentication authentication,
         TimelinesMessageClient timelinesMessageClient, DataAccessApi dataAccessApi)
     {
-        _credentials = globCredentials;
+        _credentials = credentials;
         _authentication = authentication;
         _timelinesMessageClient = timelinesMessageClient;
         _dataAccessApi = dataAccessApi;
@@ -48,7 +48,7 @@ public class Office365CalendarService
         {
             // Each calendar's items are read in full before its result is yielded, so consumers
             // receive whole calendars one at a time.
-            var items = await GetCalendarItems(calendar.Id, @from, @to).ToArrayAsync();
+            var items = await GetCalendarItems(calendar.Id, from, to).ToArrayAsync();
             yield return new CalendarWithItems(calendar, items);
         }
 

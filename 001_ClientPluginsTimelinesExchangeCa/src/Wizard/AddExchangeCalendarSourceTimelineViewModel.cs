@@ -24,14 +24,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineFactory timelineFactory;
 		readonly Office365Authentication office365Authentication;
 		readonly Office365Credentials office365Credentials;
-		readonly Office365CalendarService office365CalenderService;
+		readonly Office365CalendarService office365CalendarService;
 
-        public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService)
+        public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
 			this.office365Credentials = credentials;
 			this.office365Authentication = authentication;
-			this.office365CalenderService = office365CalenderService;
+			this.office365CalendarService = office365CalendarService;
             Name = Translation.Current[TranslationKeys.Auth365Wizard_Welcome_TimelineName];
             Title = Translation.Current[TranslationKeys.Auth365Wizard_Welcome_TimelineName];
             // Seconds, kept as text for binding. It is checked and reset to "300" in
@@ -219,7 +219,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 			var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
             // Items come fresh from the service, so only checking is needed. Calendars not found
             // in SelectedCalendars stay unchecked.
-            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
+            CalendarList = await office365CalendarService.GetCalendarViewModelItems();
 
 			if (timeline != null && timeline.SelectedCalendars != null)
             {
