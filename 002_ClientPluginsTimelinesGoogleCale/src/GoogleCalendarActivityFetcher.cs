@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 			{
 				// Each day is fetched separately, with its bounds moved by the configured day
 				// start shift, so an event is listed under the shifted day it falls in.
-				var events = googleCalendarImporter.GetEvents(((GoogleCalendarTimeline) timeline).TimelineKey, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline) timeline).CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan) dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan) dayStartShift));
+				var events = googleCalendarImporter.GetEvents(((GoogleCalendarTimeline) timeline).TimelineKey, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline) timeline).CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift));
 				// Sorts within the day by end time, newest first, to match the newest-first order
 				// of the days.
 				foreach (var @event in events.OrderByDescending(a => a.EndTime))

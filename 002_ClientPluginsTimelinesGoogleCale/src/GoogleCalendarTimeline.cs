@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -13,7 +12,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     public int GroupColor
     {
       get => GetPropertyValueOrDefault<int>("GroupColor");
-      set => Properties["GroupColor"] = (object) value;
+      set => Properties["GroupColor"] = value;
     }
 
     /// <summary>
@@ -23,14 +22,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     public string[] CalendarsToShow
     {
       get => GetPropertyValueOrDefault<string[]>("CalendarsToShow");
-      set => Properties["CalendarsToShow"] = (object) value;
+      set => Properties["CalendarsToShow"] = value;
     }
 
     public GoogleCalendarTimeline(
       TimelineType timelineType,
       string typeName,
       string genericTypeName,
-      Func<Finkit.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName)
+      Func<Timeline, string> getDefaultDisplayName)
       : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
     {
     }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Windows.Controls;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -11,13 +10,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     /// </summary>
     public override ValidationResult Validate(object value, CultureInfo cultureInfo)
     {
-      ValidationResult validationResult = new ValidationResult(true, (object) null);
+      ValidationResult validationResult = new ValidationResult(true, null);
       object obj = value;
       if (value == null)
-        obj = (object) string.Empty;
+        obj = string.Empty;
       // Non-string values are checked through their ToString text.
       if (obj.ToString().Length <= 0)
-        validationResult = new ValidationResult(false, (object) "Field is required");
+        validationResult = new ValidationResult(false, "Field is required");
       return validationResult;
     }
   }

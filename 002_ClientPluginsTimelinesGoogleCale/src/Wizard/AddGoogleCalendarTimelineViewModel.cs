@@ -16,12 +16,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWizardState>
 {
+    private readonly ITimelineFactory timelineFactory;
+    private readonly GoogleCalendarService googleCalendarService;
     /// <summary>
     /// The key is fixed for the page's lifetime, so the credential stored by sign-in and the
     /// calendar list fetched afterwards both use it.
     /// </summary>
-    private readonly ITimelineFactory timelineFactory;
-    private readonly GoogleCalendarService googleCalendarService;
     private readonly string timelineKey = Guid.NewGuid().ToString();
     private DelegateCommand authorizeCommand;
     private string title;
