@@ -137,7 +137,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             var body = GetMember(appointmentItem, "Body", BindingFlags.GetProperty).ToString();
                             var organizer = GetMember(appointmentItem, "Organizer", BindingFlags.GetProperty).ToString();
                             var entryId = GetMember(appointmentItem, "EntryID", BindingFlags.GetProperty).ToString();
-                            var catego = GetMember(appointmentItem, "Categories", BindingFlags.GetProperty).ToString();
+                            var categories = GetMember(appointmentItem, "Categories", BindingFlags.GetProperty).ToString();
 
                             Activity activity = getNewActivity();
                             activity.DisplayName = subject + (string.IsNullOrEmpty(location) ? "" : $" ({location})");
@@ -145,7 +145,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                             if (useCategories)
                             {
-                                activity.Group = outlookGroups.GetGroup(catego);
+                                activity.Group = outlookGroups.GetGroup(categories);
                             }
                             else
                             {
@@ -178,12 +178,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             {
                                 descriptionText = body;
                             }
-                            // This first value is overwritten three lines below by the formatted
-                            // tooltip.
-                            activity.TooltipDescription = descriptionText;
-                            string description = descriptionText;
-                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
-                            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
+                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(descriptionText);
+                            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(descriptionText);
 
                             if (isAllDayEvent)
                             {

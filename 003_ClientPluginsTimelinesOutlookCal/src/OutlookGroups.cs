@@ -12,12 +12,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     /// </summary>
     public class OutlookGroups : List<Group>
     {
-        private Group cn;
+        private Group defaultGroup;
         public Group DefaultGroup
         {
             get
             {
-                return cn;
+                return defaultGroup;
             }
         }
         /// <summary>
@@ -26,10 +26,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         /// </summary>
         public void SetDefaultGroup(Group defaultGroup)
         {
-            if (base.Contains(cn))
-                base.Remove(cn);
-            cn = defaultGroup;
-            base.Add(cn);
+            if (base.Contains(this.defaultGroup))
+                base.Remove(this.defaultGroup);
+            this.defaultGroup = defaultGroup;
+            base.Add(this.defaultGroup);
         }
 
         /// <summary>
