@@ -84,7 +84,7 @@ public class CustomTitleFileWatcher
 
                 // Unfiltered second watcher whose only job is rename events: renaming the
                 // containing folder does not match the file name filter of the first watcher.
-                mFileWatcherFile = new System.IO.FileSystemWatcher(mParentFolderPath);
+                mFileWatcherFile = new FileSystemWatcher(mParentFolderPath);
                 mFileWatcherFile.IncludeSubdirectories = true;
                 mFileWatcherFile.Renamed += mEventHandler_RenamedEventHandler;
                 mFileWatcherFile.EnableRaisingEvents = true;

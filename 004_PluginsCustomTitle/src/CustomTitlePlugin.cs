@@ -113,9 +113,7 @@ public class CustomTitlePlugin : IDisposable
                 var content = Resource.Text;
                 EnsureDirectoryExists(filePath);
                 File.WriteAllText(filePath, content);
-                var message = "Local shortcut rules file was created at {0}.";
-                var messageArgs = new object[] { filePath };
-                ApplicationLog.WriteInfo(message, messageArgs);
+                ApplicationLog.WriteInfo("Local shortcut rules file was created at {0}.", filePath);
             }
         }
         catch (Exception exception)
@@ -126,7 +124,7 @@ public class CustomTitlePlugin : IDisposable
 
     static void EnsureDirectoryExists(string filePath)
     {
-        string directory = Path.GetDirectoryName(filePath)!;
+        string directory = Path.GetDirectoryName(filePath);
         if (directory != null)
         {
             if (!Directory.Exists(directory))

@@ -113,10 +113,8 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
         {
             if (Entities != null)
             {
-                DocumentInfo cachedDocument;
-
                 // try to get document from cache
-                cachedDocument = recentFileCache.GetOrClearFromCache(application);
+                var cachedDocument = recentFileCache.GetOrClearFromCache(application);
                 if (cachedDocument != null)
                 {
                     return cachedDocument;
@@ -353,7 +351,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
         // pick the plain-group mode over replacement mode.
         var result = rule[index]?.Trim();
 
-        if (result == null || string.IsNullOrEmpty(result))
+        if (string.IsNullOrEmpty(result))
         {
             return null;
         }
