@@ -33,7 +33,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // after the range are still fetched and can then be clipped.
                 var ewsItems = ExchangeCalendarService.GetCalendarItems((string)serverUrl,
                     decryptPassword((string)account), from.AddDays(-1), to.AddDays(1));
-                return GetEvents(getNewActivity, getNewGroup, ewsItems.ToArray(), from, to, dayStartShift);
+                return GetEvents(getNewActivity, getNewGroup, ewsItems, from, to, dayStartShift);
             }
 
             if (timeline.AccessToken != null)
